@@ -12,9 +12,13 @@ namespace Launcher.Core.Helpers
 {
     public static class PathHelper
     {
+        /// <summary>
+        /// Create makes the folder when it is missing, as on a new user account, where an empty
+        /// path would be returned otherwise.
+        /// </summary>
         public static string GetSaveFolderPath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         }
 
         public static string GetFolderPath(ConnectionInfoModel model)
