@@ -98,6 +98,11 @@ namespace Launcher.Core.Download.DownloaderUtility
         public async Task DownloadApplicationAsync(ConnectionInfoModel model)
         {
             CurrentState = DownloadState.Checking;
+            // A client kept for repeated updates starts each one with fresh counters.
+            _filesChecked = _filesExtracted = 0;
+            _downloaded = 0;
+            _totalToDownload = null;
+            _totalDownloadedBackup = 1;
             // Sends 0.01 immediately so that listeners see the checking phase start.
             OnProgressChanged();
 
