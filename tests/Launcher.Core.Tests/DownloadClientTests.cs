@@ -1,6 +1,6 @@
 /*
- * DownloadClient against the stand-in server: a fresh install, an update on a kept client, and a
- * server that lists nothing.
+ * DownloadClient against the stand-in server: a fresh install, an update on a kept client, a retry
+ * after a failed download, and a server that lists nothing.
  */
 using System;
 using System.Collections.Generic;
@@ -66,6 +66,25 @@ namespace Launcher.Core.Tests
             Assert.True(File.Exists(Path.Combine(folder, "applicationSettings.json")));
             // The counters of the first update must not carry over into the second.
             AssertProgress(progress);
+        }
+
+        [Fact]
+        public async Task DownloadApplication_ReportsDownloadOnceAfterFailedDownload()
+        {
+            using var served = new ServedFolder(false, ("version.txt", "1.0"));
+            var model = ServedFolder.NewModel(served.Address);
+            var client = new DownloadClient();
+            // A folder where the zip belongs makes the download throw once the server answers.
+            Directory.CreateDirectory(PathHelper.GetZipFilePath(model));
+            await Assert.ThrowsAnyAsync<Exception>(() => client.DownloadApplicationAsync(model));
+            Directory.Delete(PathHelper.GetZipFilePath(model));
+            var progress = new List<double>();
+            client.ProgressChanged += (_, p) => progress.Add(p);
+
+            await client.DownloadApplicationAsync(model);
+
+            // The failed run's handler must not stay attached and report the download twice.
+            Assert.Single(progress, 60.0);
         }
 
         [Fact]

@@ -221,8 +221,9 @@ namespace Launcher.Core.Download.DownloaderUtility
                 _httpClientDownload.DestinationFilePath = zipFilePath;
                 CurrentState = DownloadState.Downloading;
 
-                // The handler is attached only for this download and removed afterwards, so
-                // repeated updates on the shared downloader do not stack handlers.
+                // The handler is attached only for this download and removed afterwards, or in the
+                // catch below when it fails, so repeated updates on the shared downloader do not
+                // stack handlers.
                 _httpClientDownload.ProgressChanged += ClientDownloadChanged;
 
                 await _httpClientDownload.StartDownloadPost(apiLink, requiredFiles);
@@ -287,6 +288,7 @@ namespace Launcher.Core.Download.DownloaderUtility
             {
                 // On any failure the zip is removed and the exception rethrown. Files already
                 // extracted stay in place.
+                _httpClientDownload.ProgressChanged -= ClientDownloadChanged;
                 CleanUp(zipFilePath);
                 throw;
             }

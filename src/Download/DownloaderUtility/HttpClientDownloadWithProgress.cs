@@ -72,6 +72,8 @@ namespace Launcher.Core.Download.DownloaderUtility
 
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
+                // Disposing the unread 404 releases its connection before the fallback is sent.
+                response.Dispose();
                 downloadUrl = from+("/api/file/download");
 
                 request = new HttpRequestMessage(HttpMethod.Post, downloadUrl) {Content = byteContent};
