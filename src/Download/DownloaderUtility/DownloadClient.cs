@@ -66,8 +66,7 @@ namespace Launcher.Core.Download.DownloaderUtility
                         return 0;
                     case DownloadState.Checking:
                         {
-                            var fornula = _filesChecked == 0 || _totalFilesToCheck == 0 ? 0.01 : (double) _filesChecked / _totalFilesToCheck * 30;
-                            return fornula;
+                            return _filesChecked == 0 || _totalFilesToCheck == 0 ? 0.01 : (double) _filesChecked / _totalFilesToCheck * 30;
                         }
                     case DownloadState.Downloading:
                         double dFormula;
