@@ -135,25 +135,23 @@ namespace Launcher.Core.Download.DownloaderUtility
                 throw new Exception("GetServerFileChecksum returned empty list!");
             }
 
-            var fileChecksum = serverFileChecksum.ToList();
-
             // A local file is kept from deletion when its relative path is contained in one of
             // these names, so applicationSettings.json at the folder root survives cleanup.
             var ignoredFiles = new List<string> {"applicationSettings.json"};
 
             //Remove all files in the launcher folder, that are not on server
             localFiles
-                .Except(fileChecksum.Select(s => s.FileName.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)))
+                .Except(serverFileChecksum.Select(s => s.FileName.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)))
                 .Where(w => !ignoredFiles.Any(a => a.Contains(w))).ToList()
                 .ForEach(e => File.Delete($"{pathToSave}{Path.DirectorySeparatorChar}{folder}{Path.DirectorySeparatorChar}{e}"));
             
             var filesToDownload = new List<string>();
 
             // This sets the denominator for the checking phase of Percentage.
-            _totalFilesToCheck = fileChecksum.Count;
+            _totalFilesToCheck = serverFileChecksum.Count;
 
             //Find all files that were modified from their remote version (also check if files exist)
-            foreach (var file in fileChecksum)
+            foreach (var file in serverFileChecksum)
             {
                 //Combine path of target folder with launcher folder
                 var pathToFileAtLocalDisk = $"{pathToSave}{Path.DirectorySeparatorChar}{folder}{Path.DirectorySeparatorChar}{file.FileName}";
@@ -198,10 +196,8 @@ namespace Launcher.Core.Download.DownloaderUtility
             //Check if any files need to be downloaded or updated. If none then don't do anything...
             if (filesToDownload.Count > 0)
             {
-                var combinedPath = Path.Combine(pathToSave, folder);
-                // combinedPath is the same folder as targetPath, so the entries extract over the
-                // installation.
-                await DownloadZipFile(apiPath, combinedPath, model, filesToDownload);
+                // The entries extract over the installation in targetPath.
+                await DownloadZipFile(apiPath, targetPath, model, filesToDownload);
             }
 
             var versionPath = PathHelper.GetVersionFilePath(model);
