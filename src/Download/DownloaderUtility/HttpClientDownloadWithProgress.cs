@@ -74,7 +74,7 @@ namespace Launcher.Core.Download.DownloaderUtility
             {
                 // Disposing the unread 404 releases its connection before the fallback is sent.
                 response.Dispose();
-                downloadUrl = from+("/api/file/download");
+                downloadUrl = from + "/api/file/download";
 
                 request = new HttpRequestMessage(HttpMethod.Post, downloadUrl) {Content = byteContent};
                 response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
